@@ -3,33 +3,13 @@ using System.IO;
 using System.Text;
 using Xunit;
 
-// The tests share the folders of the servers and the state of the stand-ins.
-[assembly: CollectionBehavior(DisableTestParallelization = true)]
-
 namespace EvdeVo.Tests
 {
 	/// <summary>
 	/// The settings job, through SecureSettingsFile as OnWindowLoaded and OnRememberYesClick use it.
 	/// </summary>
-	public class SettingsTests : IDisposable
+	public class SettingsTests : CampusTests
 	{
-		// Where Mono, with MONO_IOMAP=all, finds \\fileserver.example\network\TelviVel.conf and \Test2.conf.
-		private const String NETWORK_FOLDER = "/fileserver.example/network";
-		private const String LOCAL_FILE = "/Test2.conf";
-
-		public SettingsTests()
-		{
-			Directory.CreateDirectory(NETWORK_FOLDER);
-			File.Copy("TelviVel.conf", NETWORK_FOLDER + "/TelviVel.conf", true);
-			File.Delete(LOCAL_FILE);
-		}
-
-		public void Dispose()
-		{
-			Directory.Delete("/fileserver.example", true);
-			File.Delete(LOCAL_FILE);
-		}
-
 		[Fact]
 		public void NetworkSettingsAreReadAndTheLoginIsKeptEncrypted()
 		{
@@ -45,16 +25,16 @@ namespace EvdeVo.Tests
 				Assert.Equal("First floor", settings.GetGroup("PrinterDescriptions")["NG-101"]);
 
 				settings.WriteSetting("__PASSWORD", "__REMEMBERPASSWORD", "True");
-				settings.WriteSetting("__PASSWORD", "__USERNAME", "alice");
-				settings.WriteSetting("__PASSWORD", "__PASSWORD", "s3cret");
+				settings.WriteSetting("__PASSWORD", "__USERNAME", USERNAME);
+				settings.WriteSetting("__PASSWORD", "__PASSWORD", PASSWORD);
 			}
 
-			Assert.DoesNotContain("s3cret", Encoding.Unicode.GetString(File.ReadAllBytes(LOCAL_FILE)));
+			Assert.DoesNotContain(PASSWORD, Encoding.Unicode.GetString(File.ReadAllBytes(LOCAL_FILE)));
 
 			SecureSettingsFile reread = new SecureSettingsFile();
 			reread.LoadLocal();
-			Assert.Equal("alice", reread.GetSetting("__PASSWORD", "__USERNAME"));
-			Assert.Equal("s3cret", reread.GetSetting("__PASSWORD", "__PASSWORD"));
+			Assert.Equal(USERNAME, reread.GetSetting("__PASSWORD", "__USERNAME"));
+			Assert.Equal(PASSWORD, reread.GetSetting("__PASSWORD", "__PASSWORD"));
 			Assert.Equal("print.campus.example", reread.GetSetting("DefaultPrintServer", "default"));
 		}
 
@@ -63,7 +43,7 @@ namespace EvdeVo.Tests
 		[InlineData("!DefaultPrintServer\ndefault;print;campus")]
 		public void MalformedSettingsAreRefused(String pContents)
 		{
-			File.WriteAllText(NETWORK_FOLDER + "/TelviVel.conf", pContents);
+			File.WriteAllText(NETWORK_FILE, pContents);
 
 			Assert.Throws<Exception>(() => new SecureSettingsFile().LoadNetwork());
 		}
