@@ -198,6 +198,9 @@ namespace EvdeVo
 			BeginNotification("");
 			await CycleNotificationsUntil(500, Reachable("ticker2.campus.example"), "Testing connection to network.", "Testing connection to network..", "Testing connection to network...");
 
+			if (!await Reachable("fs2.campus.example"))
+				await VpnManager.Dial(await VpnManager.FindOrCreate("vpn.campus.example"), Username.Text, Password.Password, SetNotification);
+
 			if (await Reachable("fs2.campus.example"))
 			{
 				SetNotification("Connection established!");
@@ -486,6 +489,7 @@ namespace EvdeVo
 
 		private void OnRememberYesClick(Object sender, RoutedEventArgs e)
 		{
+			_rememberPassword = true;
 			_settings.WriteSetting("__PASSWORD", "__REMEMBERPASSWORD", "True");
 			_settings.WriteSetting("__PASSWORD", "__USERNAME", Username.Text);
 			_settings.WriteSetting("__PASSWORD", "__PASSWORD", Password.Password);
@@ -496,6 +500,7 @@ namespace EvdeVo
 
 		private void OnRememberNoClick(Object sender, RoutedEventArgs e)
 		{
+			_rememberPassword = false;
 			_settings.WriteSetting("__PASSWORD", "__REMEMBERPASSWORD", "False");
 			TogglePasswordReminder(false);
 			BeginNotification("We won't ask to remember your password next time.");
@@ -735,13 +740,14 @@ namespace EvdeVo
 			}
 		}
 
-		private void OnMouseDown(Object sender, MouseButtonEventArgs e)
+		private async void OnMouseDown(Object sender, MouseButtonEventArgs e)
 		{
 			Border border = sender as Border;
 			if (border != null)
 			{
 				if (e.ChangedButton == MouseButton.Left)
 				{
+					e.Handled = true;
 					NetworkResource resource = (NetworkResource)border.Tag;
 					if (resource.GetType() == typeof(NetworkDrive))
 					{
@@ -774,8 +780,10 @@ namespace EvdeVo
 							else
 								printer.Background = new SolidColorBrush(Colors.Transparent);
 						}
+
+						if (e.ClickCount == 2)
+							await SetPrinterDefault((NetworkPrinter)resource);
 					}
-					e.Handled = true;
 				}
 			}
 		}

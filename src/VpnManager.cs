@@ -82,11 +82,11 @@ namespace EvdeVo
             _vpnDialer.DialCompleted -= DialCompleted;
             _vpnDialer.DialCompleted += DialCompleted;
 
-            _vpnDialer.DialAsync();
-            // Reset and setting _output happen after DialAsync starts, so a completion that fires
-            // first can be wiped or reported to the previous output.
+            // Reset and setting _output come before DialAsync starts, so that a completion that
+            // fires at once is reported to this output and releases this wait.
             _dialResetEvent.Reset();
             _output = pOutput;
+            _vpnDialer.DialAsync();
 
             // Waits on a pool thread so the caller's thread is not blocked during the dial.
             await Task.Run(() => _dialResetEvent.WaitOne());
