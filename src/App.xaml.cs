@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using System.IO;
@@ -11,6 +12,8 @@ namespace EvdeVo
     /// </summary>
     public partial class App : Application
     {
+        private readonly Dictionary<String, Assembly> _embeddedAssemblies = new Dictionary<String, Assembly>();
+
         public App()
         {
             AppDomain.CurrentDomain.AssemblyResolve += new ResolveEventHandler(EmbeddedAssemblyResolver);
@@ -31,6 +34,9 @@ namespace EvdeVo
 
             String resourceName = "EvdeVo.Resources." + name + ".dll";
 
+            // Each embedded assembly is loaded once, so that every request gets the same types.
+            if (_embeddedAssemblies.ContainsKey(resourceName)) return _embeddedAssemblies[resourceName];
+
             using (Stream fs = Assembly.GetExecutingAssembly().GetManifestResourceStream(resourceName))
             {
                 // A missing resource returns null so default resolution failure follows.
@@ -38,7 +44,7 @@ namespace EvdeVo
 
                 byte[] buffer = new byte[(int)fs.Length];
                 fs.Read(buffer, 0, (int)fs.Length);
-                return Assembly.Load(buffer);
+                return _embeddedAssemblies[resourceName] = Assembly.Load(buffer);
             }
         }
     }

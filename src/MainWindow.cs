@@ -108,7 +108,7 @@ namespace EvdeVo
 				set
 				{
 					_printerGroups = value;
-					SelectedPrinterGroup = _printerGroups.Keys.First();
+					SelectedPrinterGroup = _printerGroups.Keys.FirstOrDefault() ?? String.Empty;
 					NotifyPropertyChange("PrinterGroups");
 				}
 			}
@@ -284,6 +284,8 @@ namespace EvdeVo
 
 				_initialized = true;
 			}
+			else
+				SetNotification("Unable to connect to the file server.  Please contact your administrator.");
 		}
 
 		private void OnPasswordChanged(Object sender, RoutedEventArgs e)
@@ -354,7 +356,7 @@ namespace EvdeVo
 			Boolean _inNotificationCycle = true;
 			ManualResetEvent resetEvent = new ManualResetEvent(false);
 
-			Task.Run(
+			Task cycle = Task.Run(
 				delegate
 				{
 					Int32 index = 0;
@@ -370,6 +372,8 @@ namespace EvdeVo
 
 			T result = await pTask;
 			_inNotificationCycle = false;
+			await cycle;
+			resetEvent.Dispose();
 
 			return result;
 		}
@@ -379,7 +383,7 @@ namespace EvdeVo
 			Boolean _inNotificationCycle = true;
 			ManualResetEvent resetEvent = new ManualResetEvent(false);
 
-			Task.Run(
+			Task cycle = Task.Run(
 				delegate
 				{
 					Int32 index = 0;
@@ -395,6 +399,8 @@ namespace EvdeVo
 
 			await pTask;
 			_inNotificationCycle = false;
+			await cycle;
+			resetEvent.Dispose();
 		}
 
 		private void EndNotification(TimeSpan pDuration)
@@ -710,7 +716,7 @@ namespace EvdeVo
 					await ConnectResource(drive);
 				}
 			}
-			_model.DrivesConnected = !_model.DrivesConnected;
+			_model.DrivesConnected = _model.Drives.Any(pD => pD.IsConnected);
 
 			_model.PrinterAccessible = await NetworkPrinter.CanPrintAsync(_printServer);
 		}

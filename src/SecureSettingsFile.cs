@@ -48,6 +48,7 @@ namespace EvdeVo
             Process p = Process.Start("net.exe",
                 "use \\\\fileserver.example\\network PASSWORD_PLACEHOLDER /USER:fileserver\\USERNAME_PLACEHOLDER");
             p.WaitForExit();
+            p.Dispose();
         }
 
         /// <summary>
@@ -63,12 +64,12 @@ namespace EvdeVo
 
             if (LocalSettingsExist)
             {
-                // Falls back to the local copy only when the network copy is absent.
+                // Takes the local copy when the network copy is absent or older.
                 if (!NetworkSettingsExist)
                 {
                     LoadSettings(false);
                 }
-                else if (NetworkSettingsExist && _networkUpdated > _localUpdated)
+                else if (NetworkSettingsExist && _localUpdated > _networkUpdated)
                 {
                     LoadSettings(false);
                     _updateRequired = true;
@@ -233,9 +234,9 @@ namespace EvdeVo
                             throw new Exception("Configuration error: invalid group");
                         }
 
-                        // Exactly one ';' is allowed per line, so values cannot contain ';'; a
-                        // repeated key in a group makes Add throw.
-                        String[] subKey = line.Split(';');
+                        // The first ';' ends the key, so values may contain ';'; a repeated key
+                        // in a group makes Add throw.
+                        String[] subKey = line.Split(new Char[] { ';' }, 2);
                         if (subKey.Length != 2)
                         {
                             throw new Exception("Configuration error: incorrect setting " + line);

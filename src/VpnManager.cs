@@ -52,8 +52,9 @@ namespace EvdeVo
                         pD.DeviceType == RasDeviceType.Vpn && pD.Name.Contains("(PPTP)"));
                     vpn = RasEntry.CreateVpnEntry("TelviVel", pHost, RasVpnStrategy.Default,
                         device);
-                    // Adding the entry saves it; a name already used by an entry with another host
-                    // makes this fail.
+                    // Adding the entry saves it; an entry of the same name for another host is
+                    // removed first, as the name can be used once.
+                    _vpnBook.Entries.Remove(vpn.Name);
                     _vpnBook.Entries.Add(vpn);
                 });
             }

@@ -91,6 +91,16 @@ namespace DotRas
 				throw new ArgumentException("An entry named " + pEntry.Name + " already exists.", "pEntry");
 			base.InsertItem(pIndex, pEntry);
 		}
+
+		/// <summary>
+		/// Removes the entry of a name.
+		/// </summary>
+		/// <param name="pName">The name of the entry.</param>
+		/// <returns>Whether there was such an entry.</returns>
+		public Boolean Remove(String pName)
+		{
+			return Remove(this.FirstOrDefault(pE => pE.Name == pName));
+		}
 	}
 
 	/// <summary>

@@ -38,9 +38,38 @@ namespace EvdeVo.Tests
 			Assert.Equal("print.campus.example", reread.GetSetting("DefaultPrintServer", "default"));
 		}
 
+		[Fact]
+		public void ANewerNetworkFileIsKeptWhenTheLocalCopyIsLoadedAfterIt()
+		{
+			using (SecureSettingsFile settings = new SecureSettingsFile())
+			{
+				settings.LoadNetwork();
+			}
+			File.WriteAllText(NETWORK_FILE, "!DefaultPrintServer\ndefault;print2.campus.example");
+			File.SetLastWriteTime(NETWORK_FILE, DateTime.Now.AddMinutes(1));
+
+			SecureSettingsFile newer = new SecureSettingsFile();
+			newer.LoadNetwork();
+			newer.LoadLocal();
+			Assert.Equal("print2.campus.example", newer.GetSetting("DefaultPrintServer", "default"));
+		}
+
+		[Fact]
+		public void ASavedValueWithASemicolonIsReadBack()
+		{
+			using (SecureSettingsFile settings = new SecureSettingsFile())
+			{
+				settings.WriteSetting("__PASSWORD", "__PASSWORD", "s3c;ret");
+			}
+
+			SecureSettingsFile reread = new SecureSettingsFile();
+			reread.LoadLocal();
+			Assert.Equal("s3c;ret", reread.GetSetting("__PASSWORD", "__PASSWORD"));
+		}
+
 		[Theory]
 		[InlineData("default;print.campus.example")]
-		[InlineData("!DefaultPrintServer\ndefault;print;campus")]
+		[InlineData("!DefaultPrintServer\ndefault")]
 		public void MalformedSettingsAreRefused(String pContents)
 		{
 			File.WriteAllText(NETWORK_FILE, pContents);

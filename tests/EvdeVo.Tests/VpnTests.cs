@@ -25,6 +25,14 @@ namespace EvdeVo.Tests
 		}
 
 		[Fact]
+		public async Task TheEntryMovesToANewHost()
+		{
+			await VpnManager.FindOrCreate(HOST);
+
+			Assert.Equal("localhost", (await VpnManager.FindOrCreate("localhost")).PhoneNumber);
+		}
+
+		[Fact]
 		public void ADialToAListeningHostSucceeds()
 		{
 			TcpListener listener = new TcpListener(IPAddress.Loopback, 1723);
