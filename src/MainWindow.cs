@@ -353,15 +353,14 @@ namespace EvdeVo
 
 		internal async Task<T> CycleNotificationsUntil<T>(Int32 pCycleTime, Task<T> pTask, params Object[] pMessage)
 		{
-			Boolean _inNotificationCycle = true;
-			ManualResetEvent resetEvent = new ManualResetEvent(false);
+			Boolean inNotificationCycle = true;
 
 			Task cycle = Task.Run(
 				delegate
 				{
 					Int32 index = 0;
 
-					while (_inNotificationCycle)
+					while (inNotificationCycle)
 					{
 						SetNotification(pMessage[index]);
 						Thread.Sleep(pCycleTime);
@@ -371,24 +370,22 @@ namespace EvdeVo
 				);
 
 			T result = await pTask;
-			_inNotificationCycle = false;
+			inNotificationCycle = false;
 			await cycle;
-			resetEvent.Dispose();
 
 			return result;
 		}
 
 		internal async Task CycleNotificationsUntil(Int32 pCycleTime, Task pTask, params Object[] pMessage)
 		{
-			Boolean _inNotificationCycle = true;
-			ManualResetEvent resetEvent = new ManualResetEvent(false);
+			Boolean inNotificationCycle = true;
 
 			Task cycle = Task.Run(
 				delegate
 				{
 					Int32 index = 0;
 
-					while (_inNotificationCycle)
+					while (inNotificationCycle)
 					{
 						SetNotification(pMessage[index]);
 						Thread.Sleep(pCycleTime);
@@ -398,9 +395,8 @@ namespace EvdeVo
 				);
 
 			await pTask;
-			_inNotificationCycle = false;
+			inNotificationCycle = false;
 			await cycle;
-			resetEvent.Dispose();
 		}
 
 		private void EndNotification(TimeSpan pDuration)
@@ -531,7 +527,7 @@ namespace EvdeVo
 					{
 						s = p.Send(pHostOrAddress, 1000).Status;
 					}
-					catch (PingException pE)
+					catch (PingException)
 					{
 						s = IPStatus.Unknown;
 					}
@@ -644,9 +640,7 @@ namespace EvdeVo
 				{
 					if (pResource.GetType() == typeof(NetworkDrive))
 					{
-						NetworkDrive drive = (NetworkDrive)pResource;
-						drive.Persistant = persistant.Value;
-						pResource = drive;
+						((NetworkDrive)pResource).Persistant = persistant.Value;
 					}
 
 					return pResource.Connect(username, password);
