@@ -252,18 +252,18 @@ namespace EvdeVo
 					printerGroups.Add(printerGroup.Key, new ObservableCollection<NetworkPrinter>());
 					foreach (String printerEntry in printerGroup.Value.Split(new Char[] { ',' }))
 					{
-						String bucket = printerEntry.Trim();
+						String share = printerEntry.Trim();
 						String description = null;
 						foreach (KeyValuePair<String, String> printerDescription in printerDescriptions)
 						{
-							if (printerDescription.Key == bucket)
+							if (printerDescription.Key == share)
 							{
 								description = printerDescription.Value;
 								break;
 							}
 						}
 
-						printerGroups[printerGroup.Key].Add(new NetworkPrinter(_printServer, bucket, description));
+						printerGroups[printerGroup.Key].Add(new NetworkPrinter(_printServer, share, description));
 					}
 				}
 				_model.PrinterGroups = printerGroups;

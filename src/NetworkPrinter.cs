@@ -19,16 +19,16 @@ namespace EvdeVo
 		public Boolean Default { get; set; }
 
 		/// <summary>
-		/// Makes the printer share \\server\bucket.
+		/// Makes the printer share \\server\share.
 		/// </summary>
 		/// <param name="pServer">The print server.</param>
-		/// <param name="pBucket">The name of the printer share.</param>
+		/// <param name="pShare">The name of the printer share.</param>
 		/// <param name="pDescription">The description from the settings, or null.</param>
-		public NetworkPrinter(String pServer, String pBucket, String pDescription)
+		public NetworkPrinter(String pServer, String pShare, String pDescription)
 		{
 			_server = pServer;
-			_path = "\\\\" + pServer + "\\" + pBucket;
-			Name = String.IsNullOrEmpty(pDescription) ? pBucket : pBucket + " - " + pDescription;
+			_path = "\\\\" + pServer + "\\" + pShare;
+			Name = String.IsNullOrEmpty(pDescription) ? pShare : pShare + " - " + pDescription;
 		}
 
 		/// <summary>

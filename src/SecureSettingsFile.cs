@@ -309,9 +309,9 @@ namespace EvdeVo
         private static string GetString(byte[] bytes)
         {
             // An odd byte count drops the last byte, e.g. 5 bytes give 2 chars.
-            char[] chars2 = new char[bytes.Length / 2];
-            Buffer.BlockCopy(bytes, 0, chars2, 0, bytes.Length);
-            return new string(chars2);
+            char[] chars = new char[bytes.Length / 2];
+            Buffer.BlockCopy(bytes, 0, chars, 0, bytes.Length);
+            return new string(chars);
         }
     }
 }
