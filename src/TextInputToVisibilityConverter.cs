@@ -5,9 +5,9 @@ using System.Windows.Data;
 namespace EvdeVo
 {
     /// <summary>
-    /// The gui has a widget with which users can type in words to search for. This is hidden when
-    /// the search field is busy typing, and when the user is logged in. This converter converts the
-    /// results to a mappable visibility property value.
+    /// The gui shows a watermark over a text box. It is hidden when the box holds text, and while
+    /// the box has the keyboard focus. This converter converts the text length and the focus to a
+    /// mappable visibility property value.
     /// </summary>
     class TextInputToVisibilityConverter : IMultiValueConverter
     {
@@ -26,14 +26,14 @@ namespace EvdeVo
         {
             // A binding value that is not a boxed int or bool, such as an unset value during load,
             // gives null here.
-            int? typingCount = values[0] as int?;
-            bool? loggedIn = values[1] as bool?;
+            int? textLength = values[0] as int?;
+            bool? focused = values[1] as bool?;
 
             // Unless both inputs are known, the widget stays visible.
-            if (typingCount != null && loggedIn != null)
+            if (textLength != null && focused != null)
             {
-                // Hidden while the user is logged in or while at least one typing is in progress.
-                if (loggedIn.Value || typingCount.Value > 0)
+                // Hidden while the box has the focus or holds text.
+                if (focused.Value || textLength.Value > 0)
                 {
                     return Visibility.Collapsed;
                 }
